@@ -1,5 +1,6 @@
-// The game's and BepInEx's part of running the plug-in: makes the game's prefabs, loads the
-// plug-ins, loads a world and steps frames. Nothing here does the plug-in's work.
+// The game's and BepInEx's part of running the plug-in, with a stand-in for the Dual Swords mod:
+// makes the game's prefabs, loads the plug-ins, loads a world and steps frames. Nothing here does
+// the plug-in's work.
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
@@ -44,6 +45,7 @@ public static class GameWorld
             Object.Destroy(ObjectDB.instance.gameObject);
         }
 
+        // SwordGoldDual and its recipes belong to the Dual Swords mod and join a world only with it.
         bool dualSwords = BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(DualSwordsMod.Guid);
         var world = new GameObject("_GameMain");
         world.SetActive(false);

@@ -219,7 +219,7 @@ internal static class RecipeStationSwap
 			.Select(recipe => recipe.m_listSortWeight)
 			.DefaultIfEmpty(0)
 			.Min();
-		// Cast groups take the 16 weights just below that base, e.g. a lowest of 0 gives 16 to 1,
+		// Cast groups take the 16 weights just below that base, e.g. a lowest of 0 gives -16 to -1,
 		// so group 0 sorts first. Near int.MinValue the start is clamped to avoid overflow, and
 		// groups then share values with other recipes.
 		int startWeight = lowestOtherWeight > int.MinValue + SortGroupCount

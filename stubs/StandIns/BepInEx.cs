@@ -39,7 +39,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -50,7 +49,7 @@ namespace BepInEx
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine("BepInEx", "config", metadata.GUID + ".cfg"));
-            Bootstrap.Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Instance = this };
+            Bootstrap.Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Instance = this };
         }
 
         protected ManualLogSource Logger { get; }
