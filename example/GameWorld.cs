@@ -71,11 +71,17 @@ public static class GameWorld
 
         world.AddComponent<ZNetScene>().m_prefabs.AddRange(Prefabs.Values);
         world.SetActive(true);
+        StepFrames();
+
+        return database;
+    }
+
+    /// <summary>Steps frames until no coroutine waits, that is until the plug-in has applied.</summary>
+    public static void StepFrames()
+    {
         while (Frame.Step())
         {
         }
-
-        return database;
     }
 
     /// <summary>The game's prefabs, made once per run as the game does at start.</summary>

@@ -40,9 +40,7 @@ if (args.Length > 0)
 {
     Console.WriteLine($"Synchronising with the server config {args[0]}");
     SynchronizationManager.ApplyServerConfig(Plugin.PluginGuid, args[0]);
-    while (Frame.Step())
-    {
-    }
+    GameWorld.StepFrames();
 
     PrintCraftingList(database);
 }

@@ -123,9 +123,7 @@ public class JobTests : PluginTest
         File.WriteAllText(ServerConfigPath, "[07 - Melee Weapon Casts]\nCrafting Station = Black Forge\nRequired Station Level = 4\n[08 - Magic Weapon Casts]\nCrafting Station = Workbench\nRequired Station Level = 3\n");
 
         SynchronizationManager.ApplyServerConfig(Plugin.PluginGuid, ServerConfigPath);
-        while (Frame.Step())
-        {
-        }
+        GameWorld.StepFrames();
 
         // Group 07 is back on its defaults, so the recipe's first remembered station returns.
         Assert.Equal(("blackforge", 1), (RecipeFor(database, "SwordGoldUncooked").m_craftingStation.name, RecipeFor(database, "SwordGoldUncooked").m_minStationLevel));

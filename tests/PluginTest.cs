@@ -44,9 +44,7 @@ public abstract class PluginTest : IDisposable
     protected static void Reapply()
     {
         RecipeStationSwap.ApplyConfiguredStations();
-        while (Frame.Step())
-        {
-        }
+        GameWorld.StepFrames();
     }
 
     protected static Recipe RecipeFor(ObjectDB database, string output) => database.m_recipes.First(recipe => recipe.m_item.name == output);
