@@ -126,8 +126,12 @@ namespace NordCastCrafting
                 return;
             }
             // Jötunn's conversion may already have been applied to the station before this point,
-            // so the station's own list is also patched directly with the live ItemDrops.
-            EnsureFoundryConversion(cast, weapon);
+            // so the station's own list is also patched directly with the live ItemDrops. Without a
+            // foundry to convert the cast, nothing is hidden and the weapon stays directly craftable.
+            if (!EnsureFoundryConversion(cast, weapon))
+            {
+                return;
+            }
             HideDirectWeaponRecipes(objectDatabase);
             // Removing any earlier copy first keeps repeated calls from stacking duplicate cast
             // recipes.

@@ -15,9 +15,10 @@ internal static class RecipeStationSwap
 	/// </summary>
 	private const int SortGroupCount = 16;
 
-	private static readonly Dictionary<string, CraftingStation> OriginalStations = new Dictionary<string, CraftingStation>();
-	private static readonly Dictionary<string, int> OriginalStationLevels = new Dictionary<string, int>();
-	private static readonly Dictionary<string, int> OriginalSortWeights = new Dictionary<string, int>();
+	// Keyed by output and recipe name, so a single and a bulk recipe for one item keep their own values.
+	private static readonly Dictionary<(string, string), CraftingStation> OriginalStations = new Dictionary<(string, string), CraftingStation>();
+	private static readonly Dictionary<(string, string), int> OriginalStationLevels = new Dictionary<(string, string), int>();
+	private static readonly Dictionary<(string, string), int> OriginalSortWeights = new Dictionary<(string, string), int>();
 	private static readonly HashSet<string> MissingStationWarnings = new HashSet<string>();
 
 	/// <summary>
@@ -135,10 +136,10 @@ internal static class RecipeStationSwap
 	private static void RememberOriginalStation(string outputName, Recipe recipe)
 	{
 		// Keep the first captured values so "Original" restores the recipe's initial station.
-		if (!OriginalStations.ContainsKey(outputName))
+		if (!OriginalStations.ContainsKey((outputName, recipe.name)))
 		{
-			OriginalStations[outputName] = recipe.m_craftingStation;
-			OriginalStationLevels[outputName] = recipe.m_minStationLevel;
+			OriginalStations[(outputName, recipe.name)] = recipe.m_craftingStation;
+			OriginalStationLevels[(outputName, recipe.name)] = recipe.m_minStationLevel;
 		}
 	}
 
@@ -150,8 +151,8 @@ internal static class RecipeStationSwap
 	{
 		if (choice == "Original")
 		{
-			recipe.m_craftingStation = OriginalStations[outputName];
-			recipe.m_minStationLevel = OriginalStationLevels[outputName];
+			recipe.m_craftingStation = OriginalStations[(outputName, recipe.name)];
+			recipe.m_minStationLevel = OriginalStationLevels[(outputName, recipe.name)];
 			return true;
 		}
 
@@ -180,8 +181,8 @@ internal static class RecipeStationSwap
 
 	private static void RestoreOriginalStation(string outputName, Recipe recipe)
 	{
-		recipe.m_craftingStation = OriginalStations[outputName];
-		recipe.m_minStationLevel = OriginalStationLevels[outputName];
+		recipe.m_craftingStation = OriginalStations[(outputName, recipe.name)];
+		recipe.m_minStationLevel = OriginalStationLevels[(outputName, recipe.name)];
 	}
 
 	private static void ApplyRecipeSortWeights(List<Recipe> recipes)
@@ -196,13 +197,13 @@ internal static class RecipeStationSwap
 
 			// The first pass records each recipe's own weight; later passes reset it from that
 			// record, so toggling sorting off restores the original order.
-			if (!OriginalSortWeights.ContainsKey(outputName))
+			if (!OriginalSortWeights.ContainsKey((outputName, recipe.name)))
 			{
-				OriginalSortWeights[outputName] = recipe.m_listSortWeight;
+				OriginalSortWeights[(outputName, recipe.name)] = recipe.m_listSortWeight;
 			}
 			else
 			{
-				recipe.m_listSortWeight = OriginalSortWeights[outputName];
+				recipe.m_listSortWeight = OriginalSortWeights[(outputName, recipe.name)];
 			}
 		}
 

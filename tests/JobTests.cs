@@ -89,6 +89,13 @@ public class JobTests : PluginTest
         Assert.DoesNotContain(cast, database.m_recipes);
         Assert.Equal(new[] { false, true }, weapon.Select(recipe => recipe.m_noCraftOnlyUpgrade));
         Assert.Empty(Foundry().m_conversion);
+
+        // Without a Frost Foundry the cast could not be turned into the weapon, so it stays directly craftable.
+        Foundry().gameObject.name = "piece_FrostFoundry_gone";
+        StationConfig.EnableDedicatedDualSwordsMold.Value = true;
+        Reapply();
+        Foundry().gameObject.name = "piece_FrostFoundry";
+        Assert.False(weapon[0].m_noCraftOnlyUpgrade);
     }
 
     [Fact]
