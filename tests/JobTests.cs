@@ -92,9 +92,16 @@ public class JobTests : PluginTest
 
         // Without a Frost Foundry the cast could not be turned into the weapon, so it stays directly craftable.
         Foundry().gameObject.name = "piece_FrostFoundry_gone";
-        StationConfig.EnableDedicatedDualSwordsMold.Value = true;
-        Reapply();
-        Foundry().gameObject.name = "piece_FrostFoundry";
+        try
+        {
+            StationConfig.EnableDedicatedDualSwordsMold.Value = true;
+            Reapply();
+        }
+        finally
+        {
+            Foundry().gameObject.name = "piece_FrostFoundry";
+        }
+
         Assert.False(weapon[0].m_noCraftOnlyUpgrade);
     }
 
