@@ -142,7 +142,7 @@ namespace NordCastCrafting
 
         private static Recipe CreateCastRecipe(Recipe source, ItemDrop cast, ItemDrop mold)
         {
-            var foundFixed = false;
+            var foundMold = false;
             var foundGold = false;
             var foundWood = false;
             var resources = new List<Piece.Requirement>();
@@ -160,7 +160,7 @@ namespace NordCastCrafting
                 var isMold = name == SourceMoldName;
                 var isGold = name == "Gold";
                 var isWood = name == "Frostwood";
-                foundFixed |= isMold;
+                foundMold |= isMold;
                 foundGold |= isGold;
                 foundWood |= isWood;
 
@@ -177,7 +177,7 @@ namespace NordCastCrafting
 
             // If the template lacks the mould, Gold or Frostwood, it is not the expected vanilla
             // recipe, so no recipe is built.
-            if (!foundFixed || !foundGold || !foundWood)
+            if (!foundMold || !foundGold || !foundWood)
             {
                 return null;
             }
@@ -347,10 +347,10 @@ namespace NordCastCrafting
                 return;
             }
 
-            // A fresh list is assigned instead of adding to m_drops, presumably so that a list
-            // shared with the prefab is not changed. The mould gets the same weight and stack
-            // sizes as the vanilla sword mould.
-            var drops = new List<DropTable.DropData>(table.m_drops)
+            // A fresh list is assigned instead of adding to m_drops, so that a list shared with
+            // the prefab is not changed. The mould gets the same weight and stack sizes as the
+            // vanilla sword mould.
+            table.m_drops = new List<DropTable.DropData>(table.m_drops)
             {
                 new DropTable.DropData
                 {
@@ -361,7 +361,6 @@ namespace NordCastCrafting
                     m_dontScale = source.m_dontScale
                 }
             };
-            table.m_drops = drops;
         }
 
         internal static bool IsFeatureEnabled()
