@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>One test a job of shared/JOBS.md, J1 to J10.</summary>
+/// <summary>One test for each thing the plug-in does, as the game and BepInEx drive it.</summary>
 public class JobTests : PluginTest
 {
     private static readonly MethodInfo[] PatchedMethods =
@@ -31,7 +31,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void J1_LoadBindsAndWritesTheConfigSubscribesAndPatches()
+    public void LoadBindsAndWritesTheConfigSubscribesAndPatches()
     {
         Plugin = GameWorld.LoadPlugins();
 
@@ -43,7 +43,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void J2_MouldAndCastAreClonedNamedAndRegistered()
+    public void MouldAndCastAreClonedNamedAndRegistered()
     {
         ObjectDB database = Load();
 
@@ -59,7 +59,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void J3_CastAndMouldItemsGetTheirEmbeddedIcons()
+    public void CastAndMouldItemsGetTheirEmbeddedIcons()
     {
         ObjectDB database = Load();
 
@@ -72,7 +72,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void J4_CastRecipeReplacesDirectCraftingUntilTheSettingIsOff()
+    public void CastRecipeReplacesDirectCraftingUntilTheSettingIsOff()
     {
         ObjectDB database = Load();
 
@@ -106,7 +106,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void J5_CastRecipesSortJustBelowTheOthersUntilSortingIsOff()
+    public void CastRecipesSortJustBelowTheOthersUntilSortingIsOff()
     {
         ObjectDB database = Load();
 
@@ -121,7 +121,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void J6_GroupsTakeTheConfiguredStationAndLevel()
+    public void GroupsTakeTheConfiguredStationAndLevel()
     {
         ObjectDB database = Load("[07 - Melee Weapon Casts]\nCrafting Station = Forge\nRequired Station Level = 2\n");
 
@@ -131,7 +131,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void J7_ServerSynchronisationReappliesToTheLiveObjectDB()
+    public void ServerSynchronisationReappliesToTheLiveObjectDB()
     {
         ObjectDB database = Load("[07 - Melee Weapon Casts]\nCrafting Station = Forge\nRequired Station Level = 2\n");
         File.WriteAllText(ServerConfigPath, "[07 - Melee Weapon Casts]\nCrafting Station = Black Forge\nRequired Station Level = 4\n[08 - Magic Weapon Casts]\nCrafting Station = Workbench\nRequired Station Level = 3\n");
@@ -145,7 +145,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void J8_LootWithTheSwordMouldGetsTheDualSwordsMouldOnce()
+    public void LootWithTheSwordMouldGetsTheDualSwordsMouldOnce()
     {
         Load();
         Container container = Instantiate<Container>("TreasureChest");
@@ -164,7 +164,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void J9_FoundryShowsTheWeaponsGroundModelWithoutShadows()
+    public void FoundryShowsTheWeaponsGroundModelWithoutShadows()
     {
         Load();
         CookingStation foundry = Foundry();
@@ -183,7 +183,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void J10_UnloadUnsubscribesAndUnpatches()
+    public void UnloadUnsubscribesAndUnpatches()
     {
         Load();
         Container container = Instantiate<Container>("TreasureChest");
